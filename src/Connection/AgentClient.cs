@@ -85,10 +85,14 @@ public class AgentClient
                 Log.Fatal("Failed to determine monitor server address. Exiting.");
                 return;
             }
+            // Enrol connects with the configuration, so it takes the address DNS found.
+            _configuration.Monitor = monitorUrl;
         }
         else
         {
-            // An explicit address skips reading the configuration file.
+            // An explicit address skips reading the configuration file, but Enrol still saves
+            // one, in the working directory.
+            _configurationFile = ServerConfigurationFile.DefaultFileName;
             _configuration = new ServerConfigurationFile { Monitor = MonitorUrl, AgentSecret = "secret" };
             monitorUrl = _configuration.Monitor;
         }
@@ -133,8 +137,10 @@ public class AgentClient
             {
                 Log.Warning("Server {ServerId} is no longer known to the service - enrolling again",
                     _configuration.ServerId);
-                // An empty configuration is not complete, so the next pass enrols again.
-                _configuration = new ServerConfigurationFile();
+                // Only the identity is dropped: without it the configuration is not complete, so
+                // the next pass enrols again with the same address and secret.
+                _configuration = new ServerConfigurationFile
+                    { Monitor = _configuration.Monitor, AgentSecret = _configuration.AgentSecret };
                 continue;
             }
             catch (Exception e)
