@@ -15,7 +15,7 @@ public class ResilientApiConnection : IDisposable
     {
         // DNS gives a bare host name, which means plain http on the default port.
         var url = monitorUrl.Contains("://") ? monitorUrl : $"http://{monitorUrl}";
-        Http = new HttpClient { BaseAddress = new Uri(url.TrimEnd('/') + "/"), Timeout = TimeSpan.FromSeconds(30) };
+        Http = new HttpClient { BaseAddress = new Uri(url.TrimEnd('/') + "/") };
     }
 
     // No answer and 5xx are tried again; any other failure throws with its status.
