@@ -22,8 +22,7 @@ internal sealed class UpdateCoordinator
             Log.Information("Restarting into {Version}", version);
             // The new process runs the files just laid down; it starts from the dll so that no
             // executable bit is needed on what the zip held.
-            Process.Start("dotnet", [Path.Combine(agentDirectory, typeof(UpdateCoordinator).Assembly.GetName().Name + ".dll"),
-                ..Environment.GetCommandLineArgs().Skip(1)]);
+            Process.Start("dotnet", [Path.Combine(agentDirectory, "Monitor.Agent.dll"), ..Environment.GetCommandLineArgs().Skip(1)]);
             Environment.Exit(0);
         }
         catch (Exception e)

@@ -7,8 +7,8 @@ namespace Monitor.Client.Internal;
 // The agent's calls to the monitor server.
 public sealed class ApiAgentRepository(ResilientApiConnection connection)
 {
-    public async Task<AgentRegistration> RegisterAsync(string machineName, string secret) =>
-        await Read<AgentRegistration>(HttpMethod.Post, "api/agent/register", new { machineName, secret });
+    public Task<AgentRegistration> RegisterAsync(string machineName, string secret) =>
+        Read<AgentRegistration>(HttpMethod.Post, "api/agent/register", new { machineName, secret });
 
     public Task<Server> GetAsync() => Read<Server>(HttpMethod.Get, "api/agent/server");
 
